@@ -42,6 +42,7 @@ internal sealed class Studio : Form
     public Studio()
     {
         licenseSerial = LoadLicense();
+        qaOutput = Environment.GetEnvironmentVariable("UTAMOTION_QA_OUTPUT");
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         Text = "UTAMOTION Studio 1.19" + (Trial ? " 体験版" : "") + " — © 2026 Synotro's Studio";
         Width = 1480; Height = 1000; MinimumSize = new Size(960, 720);
@@ -248,7 +249,7 @@ internal sealed class Studio : Form
         return info;
     }
 
-    private static bool requestedProRes(JsonElement data) => data.TryGetProperty("encoder", out var value) && value.GetString() == "prores";
+    private static bool requestedProRes(JsonElement data) => (data.TryGetProperty("encoder", out var value) ? value.GetString() ?? "prores" : "prores") == "prores";
 
     private async Task HandleCommand(JsonElement data)
     {
@@ -335,7 +336,7 @@ internal sealed class Studio : Form
                     // The shared buffer holds exactly one frame; the page writes into it and
                     // "frame" copies it to the encoder.
                     frameBuffer = web.CoreWebView2.Environment.CreateSharedBuffer((ulong)frameBytes);
-                    web.CoreWebView2.PostSharedBufferToScript(frameBuffer, CoreWebView2SharedBufferAccess.ReadOnly, "{}");
+                    web.CoreWebView2.PostSharedBufferToScript(frameBuffer, CoreWebView2SharedBufferAccess.ReadWrite, "{}");
                     Reply(new { ok = true, encoder = codec });
                     break;
                 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
@@ -66,9 +67,17 @@ public class StudioTests
         using var studio = await Ready();
         string wav = Path.Combine(Folder, "music.wav");
         Run("ffmpeg", $"-v error -y -f lavfi -i sine=d=1 \"{wav}\"");
+        // A chromium that exits at once starts the bridge, so the test writes the shared buffer as the page does.
+        Run("ln", $"-sf /bin/true \"{Path.Combine(Folder, "chromium")}\"");
+        Environment.SetEnvironmentVariable("PATH", Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var web = Get<WebView2>(studio, "web").CoreWebView2;
+        web.Navigate("https://utamotion.local/index.html");
         await Command(studio, Begin);
-        string frame = Convert.ToBase64String(Enumerable.Repeat(new byte[] { 200, 40, 40, 255 }, 640 * 360).SelectMany(b => b).ToArray());
-        for (int i = 0; i < 3; i++) await Command(studio, "{\"command\":\"frame\",\"rgba\":\"" + frame + "\"}");
+        var red = Enumerable.Repeat(new byte[] { 200, 40, 40, 255 }, 640 * 360).SelectMany(b => b).ToArray();
+        string frame = Convert.ToBase64String(red);
+        for (int i = 0; i < 2; i++) await Command(studio, "{\"command\":\"frame\",\"rgba\":\"" + frame + "\"}");
+        new WebClient().UploadData(((HttpListener)typeof(CoreWebView2).GetField("listener", Private)!.GetValue(web)!).Prefixes.First() + "__webview/buffer/1", red);
+        await Command(studio, "{\"command\":\"frame\"}");
         await Command(studio, "{\"command\":\"audio\",\"data\":\"" + Convert.ToBase64String(File.ReadAllBytes(wav)) + "\"}");
         await Command(studio, "{\"command\":\"finish\"}");
         using var probe = JsonDocument.Parse(Run("ffprobe", $"-v error -count_frames -show_entries stream=codec_name,width,height,nb_read_frames,duration -of json \"{Output}.mp4\""));
@@ -79,6 +88,10 @@ public class StudioTests
         Assert.Equal((640, 360), (streams[0].GetProperty("width").GetInt32(), streams[0].GetProperty("height").GetInt32()));
         Assert.Equal("aac", streams[1].GetProperty("codec_name").GetString());
         Assert.True(double.Parse(streams[1].GetProperty("duration").GetString()!) <= double.Parse(streams[0].GetProperty("duration").GetString()!));
+        // The last frame came through the shared buffer: red, not the blank of a buffer the page could not write.
+        string last = Path.Combine(Folder, "last.png");
+        Run("ffmpeg", $"-v error -y -i \"{Output}.mp4\" -update 1 \"{last}\"");
+        using (var image = new Bitmap(last)) Assert.InRange(image.GetPixel(8, 8).R, 150, 255);
         Assert.Empty(Leftovers());
     }
 

@@ -249,7 +249,7 @@ internal sealed class Studio : Form
         return info;
     }
 
-    private static bool requestedProRes(JsonElement data) => (data.TryGetProperty("encoder", out var value) ? value.GetString() ?? "prores" : "prores") == "prores";
+    private static bool RequestedProRes(JsonElement data) => (data.TryGetProperty("encoder", out var value) ? value.GetString() ?? "prores" : "prores") == "prores";
 
     private async Task HandleCommand(JsonElement data)
     {
@@ -278,7 +278,7 @@ internal sealed class Studio : Form
                     // Checking the longer side caps portrait and landscape alike. 1280×720 and
                     // 720×1280 pass, but 1920×1080 is rejected.
                     if (Trial && Math.Max(width, height) > 1280) throw new Exception("体験版の書き出しは720pまでです。製品版では1080p・4Kも書き出せます。");
-                    if (Trial && requestedProRes(data)) throw new Exception("MOVの書き出しは製品版の機能です。");
+                    if (Trial && RequestedProRes(data)) throw new Exception("MOVの書き出しは製品版の機能です。");
                     // RGBA frames use 4 bytes per pixel; at the 4096×4096 limit that is 67,108,864
                     // bytes, which still fits in an int.
                     frameBytes = checked(width * height * 4);

@@ -387,7 +387,7 @@ internal sealed class Studio : Form
                     mix.AddRange(["-t", totalSeconds.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), muxed]);
                     using var mux = Process.Start(FfmpegInfo(mix))!;
                     mux.StandardInput.Close(); var muxLog = mux.StandardError.ReadToEndAsync(); await mux.WaitForExitAsync();
-                    if (mux.ExitCode != 0) { TryDelete(muxed); log = await muxLog; throw new Exception("音楽の合成に失敗しました：" + log); }
+                    if (mux.ExitCode != 0) { TryDelete(muxed); throw new Exception("音楽の合成に失敗しました：" + await muxLog); }
                     // The muxed file replaces the video-only temporary file and becomes the file
                     // that is moved into place.
                     File.Delete(temporaryPath!); temporaryPath = muxed; TryDelete(audioPath); audioPath = null;
@@ -402,7 +402,6 @@ internal sealed class Studio : Form
                 Reply(new { ok = true });
                 break;
         }
-        return;
     }
 
     private async Task<string> SelectEncoder(string requested)
